@@ -453,9 +453,9 @@ internal class Updater
             if (!Directory.Exists(d)) continue;
             foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
             {
-                // Root ends in a backslash, so rel has no leading one and matches the form stored
-                // in listed.
-                string rel = f.Substring(Root.Length);
+                // Root ends in a backslash, so rel has no leading one; '/' (as Mono returns it)
+                // becomes '\\', the form stored in listed.
+                string rel = f.Substring(Root.Length).Replace('/', '\\');
                 if (listed.Contains(rel)) continue;
                 // Wrapping in backslashes matches a "saved" folder at any depth but not names that
                 // only contain the word: Engine\Saved\x becomes \engine\saved\x\ and is kept.
