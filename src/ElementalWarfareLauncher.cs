@@ -264,7 +264,7 @@ class UpdateForm : Form
         bool haveGame = File.Exists(PlayElementalWarfare.GamePath);
         if (r.Kind == UpdateKind.Cancelled) { Close(); return; }
 
-        if (r.Kind == UpdateKind.Latest || r.Kind == UpdateKind.Updated)
+        if (r.Kind == UpdateKind.UpToDate || r.Kind == UpdateKind.Updated)
         {
             Bar.Style = ProgressBarStyle.Continuous; Bar.Value = 1000;
             Status.Text = "Starting...";
@@ -319,8 +319,6 @@ class UpdateForm : Form
     }
 }
 
-public enum UpdateKind { Latest, Updated, Cancelled, Offline, Failed }
-
 class UpdateResult
 {
     public UpdateKind Kind;
@@ -328,7 +326,7 @@ class UpdateResult
     public string Version = "";
 
     /// <summary>
-    /// Version stays empty unless set after construction; Finish shows it for Latest and Updated.
+    /// Version stays empty unless set after construction; Finish shows it for UpToDate and Updated.
     /// </summary>
     public UpdateResult(UpdateKind kind, string message) { Kind = kind; Message = message; }
 }
