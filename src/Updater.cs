@@ -3,9 +3,10 @@
  * fetches the manifest and hands it to Update, which compares local files by size and SHA-256,
  * downloads missing or changed ones into a staging folder through Fetch, then calls Apply to move
  * them into place. The in-memory hash cache is filled by LoadCache at the start of Update, grows
- * as files are hashed or downloaded, and is saved in Run's finally block on every exit path. Apply
- * writes a marker file before moving anything, so Cleanup at start-up can tell that an install was
- * cut off and restore the backed-up originals.
+ * as files are hashed or downloaded, and is saved in Run's finally block on every exit path after
+ * that (a run that ends before Update leaves hashes.txt as it was). Apply writes a marker file
+ * before moving anything, so Cleanup at start-up can tell that an install was cut off and restore
+ * the backed-up originals.
  */
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,7 @@ internal class Updater
     /// again.
     /// </summary>
     private Dictionary<string, string> Cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // key -> sha
+    private bool CacheLoaded; // set by LoadCache; until then SaveCache leaves hashes.txt alone
     /// <summary>
     /// Only Report reads and writes this, to keep non-forced updates at least 100 ms apart.
     /// </summary>
@@ -149,6 +151,7 @@ internal class Updater
 
     private void LoadCache()
     {
+        CacheLoaded = true;
         string f = Path.Combine(DataDir(Root), "hashes.txt");
         if (!File.Exists(f)) return;
         foreach (string line in File.ReadAllLines(f))
@@ -161,6 +164,7 @@ internal class Updater
     }
     private void SaveCache()
     {
+        if (!CacheLoaded) return;
         var sb = new StringBuilder();
         foreach (KeyValuePair<string, string> kv in Cache)
         {
@@ -564,6 +568,7 @@ internal class Updater
                 // gets 0.
                 var status = (e as WebException); var ex = status != null ? status.Response as HttpWebResponse : null;
                 int code = ex != null ? (int)ex.StatusCode : 0;
+                if (ex != null) ex.Close(); // frees its connection for the next request
                 Log("  attempt " + attempt + " for " + f.Path + " failed: " + e.Message);
                 // 416 means the range no longer fits the file, so the partial file is dropped.
                 if (code == 416) { try { File.Delete(part); } catch (Exception) { } } // bad range: start again next time

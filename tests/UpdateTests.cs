@@ -46,6 +46,8 @@ public class UpdateTests
             Assert.Equal(UpdateKind.UpToDate, Update(g, s.Url).Kind);
             File.WriteAllBytes(pak, new byte[Data.Length]);
             File.SetLastWriteTimeUtc(pak, time);
+            // An offline run in between keeps the stored hashes.
+            Assert.Equal(UpdateKind.Offline, Update(g, "http://127.0.0.1:" + UpdateServer.FreePort() + "/").Kind);
             Assert.Equal(UpdateKind.UpToDate, Update(g, s.Url).Kind);
         }
     }
