@@ -476,16 +476,16 @@ internal class Updater
     private void Fetch(ManifestFile f, Action<long> onBytes)
     {
         // The staged path mirrors the game path under _launcher\download.
-        string final_ = Staged(f), part = final_ + ".part";
+        string staged = Staged(f), part = staged + ".part";
         // Relative to Root so HashCached and the cache can handle staged files too.
-        string rel = final_.Substring(Root.Length);
-        Directory.CreateDirectory(Path.GetDirectoryName(final_));
-        if (File.Exists(final_))
+        string rel = staged.Substring(Root.Length);
+        Directory.CreateDirectory(Path.GetDirectoryName(staged));
+        if (File.Exists(staged))
         {
             // An already complete staged file that verifies is reported as done without any
             // network use; one that fails is deleted.
-            if (new FileInfo(final_).Length == f.Size && HashCached(rel, null) == f.Sha) { onBytes(f.Size); return; }
-            File.Delete(final_);
+            if (new FileInfo(staged).Length == f.Size && HashCached(rel, null) == f.Sha) { onBytes(f.Size); return; }
+            File.Delete(staged);
         }
         string lastError = "";
         for (int attempt = 1; attempt <= Attempts; attempt++)
@@ -554,10 +554,10 @@ internal class Updater
                 }
                 // Renamed only after the hash matched, so a staged file without the .part suffix
                 // has passed the check.
-                File.Move(part, final_);
+                File.Move(part, staged);
                 // Caching the staged file's hash makes the check at the top of Fetch a cache hit
                 // on a later run.
-                Cache[CacheKey(rel, new FileInfo(final_))] = f.Sha;
+                Cache[CacheKey(rel, new FileInfo(staged))] = f.Sha;
                 return;
             }
             catch (OperationCanceledException) { throw; }
@@ -566,9 +566,9 @@ internal class Updater
                 lastError = e.Message;
                 // An HTTP status is only available for web errors with a response; everything else
                 // gets 0.
-                var status = (e as WebException); var ex = status != null ? status.Response as HttpWebResponse : null;
-                int code = ex != null ? (int)ex.StatusCode : 0;
-                if (ex != null) ex.Close(); // frees its connection for the next request
+                var web = e as WebException; var response = web != null ? web.Response as HttpWebResponse : null;
+                int code = response != null ? (int)response.StatusCode : 0;
+                if (response != null) response.Close(); // frees its connection for the next request
                 Log("  attempt " + attempt + " for " + f.Path + " failed: " + e.Message);
                 // 416 means the range no longer fits the file, so the partial file is dropped.
                 if (code == 416) { try { File.Delete(part); } catch (Exception) { } } // bad range: start again next time
