@@ -253,7 +253,7 @@ internal class Updater
         try
         {
             // If the combined protocol value is rejected, only TLS 1.2 is added.
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); /* TLS 1.2 | 1.3 */ }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (Exception) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
             ServicePointManager.DefaultConnectionLimit = 8;
 
