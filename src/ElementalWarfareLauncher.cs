@@ -329,11 +329,11 @@ class UpdateResult
     public UpdateResult(UpdateKind kind, string message) { Kind = kind; Message = message; }
 }
 
+/// <summary>
+/// Plain data holder with public fields for one file entry: its path, size and Sha.
+/// </summary>
 class ManifestFile
 {
-    /// <summary>
-    /// Plain data holder with public fields for one file entry: its path, size and Sha.
-    /// </summary>
     public string Path;
     public long Size;
     public string Sha;
